@@ -1,0 +1,8 @@
+namespace InstanceController.ConfigurationDAL
+{
+    public enum ServiceDeploymentSlot {
+
+        Staging,
+        Production
+    }
+}
