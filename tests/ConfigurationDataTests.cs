@@ -1,0 +1,123 @@
+using System;
+using System.Linq;
+using Xunit;
+
+namespace InstanceController.ConfigurationDAL.Tests
+{
+    [Collection("table service")]
+    public class ConfigurationDataTests
+    {
+        private readonly TableServiceFixture _fixture;
+
+        public ConfigurationDataTests(TableServiceFixture fixture)
+        {
+            _fixture = fixture;
+            fixture.UseDefaults();
+        }
+
+        private static ConfigurationDataModel Row(string partitionKey, string rowKey, string roleName)
+        {
+            return new ConfigurationDataModel(partitionKey, rowKey) {RoleName = roleName, MaxInstances = 7};
+        }
+
+        [Fact]
+        public void TableIsCreatedListedAndDeleted()
+        {
+            Assert.Contains("ConfigurationTable", AzureTableInitialization.GetListOfAzureTables());
+            Assert.True(AzureTableInitialization.DeleteAzureTable("ConfigurationTable"));
+            Assert.DoesNotContain("ConfigurationTable", AzureTableInitialization.GetListOfAzureTables());
+            Assert.False(AzureTableInitialization.DeleteAzureTable("ConfigurationTable"));
+            Assert.True(AzureTableInitialization.InitializeTables(TableServiceFixture.Setting, "ConfigurationTable"));
+            Assert.Contains("ConfigurationTable", AzureTableInitialization.GetListOfAzureTables());
+            Assert.False(AzureTableInitialization.InitializeTables("", "ConfigurationTable"));
+        }
+
+        [Fact]
+        public void AccountFromNameAndKeyReachesTheTableEndpoint()
+        {
+            AzureTableInitialization.DeleteAzureTable("ConfigurationTable");
+            Environment.SetEnvironmentVariable("AZURE_TABLE_ENDPOINT", _fixture.Endpoint);
+            AzureTableInitialization.IsCloudApplication = false;
+            AzureTableInitialization.AccountName = "devstoreaccount1";
+            AzureTableInitialization.AccountKey = "a2V5";
+
+            Assert.True(AzureTableInitialization.InitializeTables());
+            Assert.Contains("ConfigurationTable", AzureTableInitialization.GetListOfAzureTables());
+        }
+
+        [Fact]
+        public void SavedConfigurationReadsBack()
+        {
+            Assert.True(ConfigurationDataMethods.SaveConfiguration(Row("save", "role", "WebRole")));
+
+            var read = ConfigurationDataMethods.ReadRow("save", "role");
+
+            Assert.Equal("WebRole", read.RoleName);
+            Assert.Equal(7, read.MaxInstances);
+            Assert.Equal(ConfigurationDataModel.StagingSlot, read.Slot);
+            Assert.True(DateTime.UtcNow - read.Timestamp.ToUniversalTime() < TimeSpan.FromMinutes(1));
+            Assert.False(ConfigurationDataMethods.SaveConfiguration(null));
+        }
+
+        [Fact]
+        public void DataSourceReadsAllRowsAPartitionAndOneRow()
+        {
+            var source = new ConfigurationDataSource();
+            source.Create(Row("read-a", "1", "first"));
+            source.Create(Row("read-a", "2", "second"));
+            source.Create(Row("read-b", "1", "other"));
+
+            var all = source.Read().Select(r => r.PartitionKey + "/" + r.RowKey).ToList();
+            Assert.Contains("read-a/1", all);
+            Assert.Contains("read-b/1", all);
+            Assert.Equal(new[] {"first", "second"}, source.Read("read-a").Select(r => r.RoleName));
+            Assert.Equal("second", source.Read("read-a", "2").RoleName);
+            // A row that is not there gives the partition's first row.
+            Assert.Equal("first", source.Read("read-a", "9").RoleName);
+            Assert.Null(source.Read(null, "1"));
+            Assert.Null(source.Read(null));
+        }
+
+        [Fact]
+        public void UpdateChangesTheRowAndOverwriteCreatesAMissingOne()
+        {
+            ConfigurationDataMethods.SaveConfiguration(Row("update", "role", "before"));
+
+            Assert.True(ConfigurationDataMethods.UpdateConfiguration(Row("update", "role", "conditional"), false));
+            Assert.Equal("conditional", ConfigurationDataMethods.ReadRow("update", "role").RoleName);
+            Assert.True(ConfigurationDataMethods.UpdateConfiguration(Row("update", "role", "overwritten"), true));
+            Assert.Equal("overwritten", ConfigurationDataMethods.ReadRow("update", "role").RoleName);
+            Assert.True(ConfigurationDataMethods.UpdateConfiguration(Row("update", "new", "created"), true));
+            Assert.Equal("created", ConfigurationDataMethods.ReadRow("update", "new").RoleName);
+            Assert.False(ConfigurationDataMethods.UpdateConfiguration(null, true));
+        }
+
+        [Fact]
+        public void DeleteRemovesTheRowOnce()
+        {
+            ConfigurationDataMethods.SaveConfiguration(Row("delete", "conditional", "a"));
+            ConfigurationDataMethods.SaveConfiguration(Row("delete", "unconditional", "b"));
+
+            Assert.True(ConfigurationDataMethods.DeleteConfiguration(Row("delete", "conditional", "a"), false));
+            Assert.True(ConfigurationDataMethods.DeleteConfiguration(Row("delete", "unconditional", "b"), true));
+            Assert.Null(new ConfigurationDataSource().Read("delete").FirstOrDefault());
+            Assert.False(ConfigurationDataMethods.DeleteConfiguration(Row("delete", "conditional", "a"), false));
+            Assert.False(ConfigurationDataMethods.DeleteConfiguration(Row("delete", "unconditional", "b"), true));
+        }
+
+        [Fact]
+        public void BatchInsertCommitsAllRowsInOneCall()
+        {
+            var source = new ConfigurationDataSource(true);
+            var first = Row("batch-insert", "1", "first");
+
+            Assert.Equal(1, source.AddInsertToBatch(first));
+            Assert.Equal(2, source.AddInsertToBatch(Row("batch-insert", "2", "second")));
+            Assert.Equal(-1, source.AddInsertToBatch(first));
+            Assert.True(source.CommitBatch());
+
+            Assert.Equal(new[] {"first", "second"}, source.Read("batch-insert").Select(r => r.RoleName));
+            Assert.False(new ConfigurationDataSource(true).CommitBatch());
+        }
+    }
+}
