@@ -119,5 +119,19 @@ namespace InstanceController.ConfigurationDAL.Tests
             Assert.Equal(new[] {"first", "second"}, source.Read("batch-insert").Select(r => r.RoleName));
             Assert.False(new ConfigurationDataSource(true).CommitBatch());
         }
+
+        [Fact]
+        public void BatchUpdatesAndDeletesInOneCommit()
+        {
+            ConfigurationDataMethods.SaveConfiguration(Row("batch-change", "update", "before"));
+            ConfigurationDataMethods.SaveConfiguration(Row("batch-change", "delete", "doomed"));
+            var source = new ConfigurationDataSource(true);
+
+            Assert.Equal(1, source.AddUpdateToBatch(Row("batch-change", "update", "after")));
+            Assert.Equal(2, source.AddDeleteToBatch(Row("batch-change", "delete", "doomed")));
+            Assert.True(source.CommitBatch());
+
+            Assert.Equal(new[] {"update/after"}, source.Read("batch-change").Select(r => r.RowKey + "/" + r.RoleName));
+        }
     }
 }

@@ -63,6 +63,7 @@ namespace InstanceController.ConfigurationDAL
             var count = ctx.Entities.Count;
             if (count < MaxEntityCount)
             {
+                ctx.AttachTo(AzureTableInitialization.ConfigurationTableName, itemToUpdate, "*");
                 ctx.UpdateObject(itemToUpdate);
                 count++;
             }
@@ -90,6 +91,7 @@ namespace InstanceController.ConfigurationDAL
             var count = ctx.Entities.Count;
             if (count < MaxEntityCount)
             {
+                ctx.AttachTo(AzureTableInitialization.ConfigurationTableName, itemToDelete, "*");
                 ctx.DeleteObject(itemToDelete);
                 count++;
             }
