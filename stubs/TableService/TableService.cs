@@ -191,7 +191,7 @@ namespace StandIns
             if (options.TryGetValue("$filter", out filter))
             {
                 const string comparison = @"(\w+) eq '((?:[^']|'')*)'";
-                if (Regex.Replace(filter, comparison, "").Replace("and", "").Trim(' ', '(', ')') != "")
+                if (Regex.Replace(filter, comparison + @"|\band\b|[() ]", "") != "")
                     return new Reply(501) {Body = "Only eq comparisons joined by and are supported: " + filter};
                 foreach (Match match in Regex.Matches(filter, comparison))
                 {
