@@ -20,6 +20,7 @@ namespace StandIns
     public class TableService : IDisposable
     {
         private const string TablesSet = "Tables";
+        private const string Quoted = "'((?:[^']|'')*)'"; // a string literal of an address or a $filter
         private static readonly XNamespace Atom = "http://www.w3.org/2005/Atom";
         private static readonly XNamespace D = "http://schemas.microsoft.com/ado/2007/08/dataservices";
         private static readonly XNamespace M = "http://schemas.microsoft.com/ado/2007/08/dataservices/metadata";
@@ -113,8 +114,8 @@ namespace StandIns
             var baseUri = new Uri(url, "./");
             var resource = Regex.Match(Uri.UnescapeDataString(url.Segments.Last()), @"^([^(]+)(?:\((.*)\))?$");
             var set = resource.Groups[1].Value;
-            var keys = Regex.Matches(resource.Groups[2].Value, "'((?:[^']|'')*)'").Cast<Match>()
-                .Select(m => m.Groups[1].Value.Replace("''", "'")).ToArray();
+            var keys = Regex.Matches(resource.Groups[2].Value, Quoted).Cast<Match>().Select(m => Unquote(m.Groups[1]))
+                .ToArray();
 
             if (set == TablesSet) return HandleTables(method, baseUri, keys, body);
 
@@ -126,14 +127,15 @@ namespace StandIns
                 if (method == "POST")
                 {
                     var properties = Properties(body);
-                    var key = RowKeyOf(properties);
+                    var key = KeyOf((string) properties.Element(D + "PartitionKey"),
+                        (string) properties.Element(D + "RowKey"));
                     if (table.ContainsKey(key)) return new Reply(409);
                     return EntryReply(201, baseUri, set, Store(table, key, properties));
                 }
                 return Query(baseUri, set, table.Values, url.Query);
             }
 
-            var rowKey = keys[0] + "\0" + keys[1];
+            var rowKey = KeyOf(keys[0], keys[1]);
             Row row;
             table.TryGetValue(rowKey, out row);
             if (row == null && (method == "GET" || method == "DELETE" || ifMatch != null)) return new Reply(404);
@@ -190,14 +192,14 @@ namespace StandIns
             string filter, top;
             if (options.TryGetValue("$filter", out filter))
             {
-                const string comparison = @"(\w+) eq '((?:[^']|'')*)'";
+                const string comparison = @"(\w+) eq " + Quoted;
                 if (Regex.Replace(filter, comparison + @"|\band\b|[() ]", "") != "")
                     return new Reply(501) {Body = "Only eq comparisons joined by and are supported: " + filter};
                 foreach (Match match in Regex.Matches(filter, comparison))
                 {
                     var name = D + match.Groups[1].Value;
-                    var value = match.Groups[2].Value.Replace("''", "'");
-                    rows = rows.Where(row => (string) row.Properties.Element(name) == value).ToList();
+                    var value = Unquote(match.Groups[2]);
+                    rows = rows.Where(row => (string) row.Properties.Element(name) == value);
                 }
             }
             if (options.TryGetValue("$top", out top)) rows = rows.Take(int.Parse(top));
@@ -252,9 +254,15 @@ namespace StandIns
             return XDocument.Parse(body).Descendants(M + "properties").First();
         }
 
-        private static string RowKeyOf(XElement properties)
+        private static string Unquote(Group literal)
         {
-            return (string) properties.Element(D + "PartitionKey") + "\0" + (string) properties.Element(D + "RowKey");
+            return literal.Value.Replace("''", "'");
+        }
+
+        // The key that orders a table's rows by PartitionKey, then RowKey.
+        private static string KeyOf(string partitionKey, string rowKey)
+        {
+            return partitionKey + "\0" + rowKey;
         }
 
         private static Row TableRow(string name)
