@@ -57,6 +57,10 @@ namespace InstanceController.ConfigurationDAL.Tests
             Assert.Equal(ConfigurationDataModel.StagingSlot, read.Slot);
             Assert.True(DateTime.UtcNow - read.Timestamp.ToUniversalTime() < TimeSpan.FromMinutes(1));
             Assert.False(ConfigurationDataMethods.SaveConfiguration(null));
+
+            // A save that fails leaves nothing behind for the next one.
+            Assert.ThrowsAny<InvalidOperationException>(() => ConfigurationDataMethods.SaveConfiguration(Row("save", "role", "again")));
+            Assert.True(ConfigurationDataMethods.SaveConfiguration(Row("save", "other", "WorkerRole")));
         }
 
         [Fact]
@@ -72,8 +76,7 @@ namespace InstanceController.ConfigurationDAL.Tests
             Assert.Contains("read-b/1", all);
             Assert.Equal(new[] {"first", "second"}, source.Read("read-a").Select(r => r.RoleName));
             Assert.Equal("second", source.Read("read-a", "2").RoleName);
-            // A row that is not there gives the partition's first row.
-            Assert.Equal("first", source.Read("read-a", "9").RoleName);
+            Assert.Null(source.Read("read-a", "9"));
             Assert.Null(source.Read(null, "1"));
             Assert.Null(source.Read(null));
         }
@@ -118,6 +121,17 @@ namespace InstanceController.ConfigurationDAL.Tests
 
             Assert.Equal(new[] {"first", "second"}, source.Read("batch-insert").Select(r => r.RoleName));
             Assert.False(new ConfigurationDataSource(true).CommitBatch());
+
+            // A batch that fails leaves nothing behind for the next one.
+            Assert.Equal(1, source.AddInsertToBatch(Row("batch-insert", "1", "again")));
+            Assert.ThrowsAny<InvalidOperationException>(() => source.CommitBatch());
+            Assert.Equal(1, source.AddInsertToBatch(Row("batch-insert", "3", "third")));
+            Assert.True(source.CommitBatch());
+
+            // A batch holds at most 100 rows.
+            var full = new ConfigurationDataSource(true);
+            for (var i = 1; i <= 100; i++) full.AddInsertToBatch(Row("batch-full", i.ToString(), "row"));
+            Assert.Equal(100, full.AddInsertToBatch(Row("batch-full", "101", "row")));
         }
 
         [Fact]
@@ -127,11 +141,21 @@ namespace InstanceController.ConfigurationDAL.Tests
             ConfigurationDataMethods.SaveConfiguration(Row("batch-change", "delete", "doomed"));
             var source = new ConfigurationDataSource(true);
 
-            Assert.Equal(1, source.AddUpdateToBatch(Row("batch-change", "update", "after")));
+            var updated = Row("batch-change", "update", "after");
+            Assert.Equal(1, source.AddUpdateToBatch(updated));
             Assert.Equal(2, source.AddDeleteToBatch(Row("batch-change", "delete", "doomed")));
             Assert.True(source.CommitBatch());
 
             Assert.Equal(new[] {"update/after"}, source.Read("batch-change").Select(r => r.RowKey + "/" + r.RoleName));
+
+            // A row that a commit wrote can go in the next batch.
+            updated.RoleName = "again";
+            Assert.Equal(1, source.AddUpdateToBatch(updated));
+            Assert.True(source.CommitBatch());
+            Assert.Equal("again", source.Read("batch-change", "update").RoleName);
+            Assert.Equal(1, source.AddDeleteToBatch(updated));
+            Assert.True(source.CommitBatch());
+            Assert.Empty(source.Read("batch-change"));
         }
     }
 }

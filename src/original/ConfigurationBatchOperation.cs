@@ -13,7 +13,7 @@ namespace InstanceController.ConfigurationDAL
     public static class ConfigurationBatchOperation
     {
         //Specifies the limit on the number of operations added to a Configuration Table entity group transaction.
-        private const int MaxEntityCount = 101;
+        private const int MaxEntityCount = 100;
 
         /// <summary>
         /// Add an entity to the ADO.Net Services layer upload entitygroup batch for insertion.
@@ -120,10 +120,17 @@ namespace InstanceController.ConfigurationDAL
             var success = true;
             if (ctx.Entities.Count == 0) return false;
 
-            var response = ctx.SaveChanges(SaveChangesOptions.Batch);
-            if (response.BatchStatusCode != 202)
+            try
             {
-                success = false;
+                var response = ctx.SaveChanges(SaveChangesOptions.Batch);
+                if (response.BatchStatusCode != 202)
+                {
+                    success = false;
+                }
+            }
+            finally
+            {
+                foreach (var descriptor in ctx.Entities) ctx.Detach(descriptor.Entity);
             }
             return success;
         }

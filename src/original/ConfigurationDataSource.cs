@@ -68,7 +68,7 @@ namespace InstanceController.ConfigurationDAL
         /// </summary>
         /// <param name="newItems"></param>
         /// <returns>Current count of Entity Batch group to see how many batch items you already have. It will not add past
-        /// 101
+        /// 100
         /// </returns>
         public int AddInsertToBatch(object newItems)
         {
@@ -91,7 +91,7 @@ namespace InstanceController.ConfigurationDAL
         /// </summary>
         /// <param name="itemToUpdate"></param>
         /// <returns>Current count of Entity Batch group to see how many batch items you already have. It will not add past
-        /// 101
+        /// 100
         /// </returns>
         public int AddUpdateToBatch(object itemToUpdate)
         {
@@ -113,7 +113,7 @@ namespace InstanceController.ConfigurationDAL
         /// </summary>
         /// <param name="itemToDelete"></param>
         /// <returns>Current count of Entity Batch group to see how many batch items you already have. It will not add past
-        /// 101
+        /// 100
         /// </returns>
         public int AddDeleteToBatch(object itemToDelete)
         {
@@ -154,8 +154,14 @@ namespace InstanceController.ConfigurationDAL
             if (newItem == null) return false;
 
             _projectDataServiceContext.AddObject(AzureTableInitialization.ConfigurationTableName, newItem);
-            _projectDataServiceContext.SaveChanges();
-            _projectDataServiceContext.Detach(newItem);
+            try
+            {
+                _projectDataServiceContext.SaveChanges();
+            }
+            finally
+            {
+                _projectDataServiceContext.Detach(newItem);
+            }
             return true;
         }
 
@@ -228,7 +234,7 @@ namespace InstanceController.ConfigurationDAL
             {
                 ss =
                     (from c in _projectDataServiceContext.ConfigurationTable where c.PartitionKey == partitionKey select c)
-                        .FirstOrDefault();
+                        .AsEnumerable().FirstOrDefault(c => c.RowKey == rowKey);
             }
             return ss;
         }
