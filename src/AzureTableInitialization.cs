@@ -9,7 +9,7 @@ namespace InstanceController.ConfigurationDAL
 
 
     /// <summary>
-    /// Class used to initialize the Azure Table UploadInternals and get account information
+    /// Class used to initialize the Azure Table Storage and get account information
     /// </summary>
     public class AzureTableInitialization
     {

@@ -8,7 +8,7 @@ using Microsoft.WindowsAzure.StorageClient;
 namespace InstanceController.ConfigurationDAL
 {
     /// <summary>
-    /// Configuration Table UploadInternals Access Object class
+    /// Configuration Table Storage Access Object class
     /// </summary>
     public class ConfigurationDataSource
     {
