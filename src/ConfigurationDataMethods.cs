@@ -58,8 +58,7 @@ namespace InstanceController.ConfigurationDAL
         public static ConfigurationDataModel ReadRow(string partitionKey, string rowKey)
         {
 
-            var dataModel = ConfigurationDataSource.Read(partitionKey, rowKey);
-                return dataModel; 
+            return ConfigurationDataSource.Read(partitionKey, rowKey);
         }
 
 

@@ -222,21 +222,21 @@ namespace InstanceController.ConfigurationDAL
                 return null;
 
             _projectDataServiceContext.MergeOption = MergeOption.NoTracking;
-            ConfigurationDataModel ss;
+            ConfigurationDataModel dataModel;
             try
             {
-                ss =
+                dataModel =
                     (from c in _projectDataServiceContext.ConfigurationTable
                      where c.PartitionKey == partitionKey && c.RowKey == rowKey
                      select c).FirstOrDefault();
             }
             catch (Exception exp)
             {
-                ss =
+                dataModel =
                     (from c in _projectDataServiceContext.ConfigurationTable where c.PartitionKey == partitionKey select c)
                         .AsEnumerable().FirstOrDefault(c => c.RowKey == rowKey);
             }
-            return ss;
+            return dataModel;
         }
 
         /// <summary>
