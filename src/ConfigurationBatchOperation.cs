@@ -1,4 +1,5 @@
 using System.Data.Services.Client;
+using System.Net;
 using Microsoft.WindowsAzure;
 
 namespace InstanceController.ConfigurationDAL
@@ -123,7 +124,7 @@ namespace InstanceController.ConfigurationDAL
             try
             {
                 var response = ctx.SaveChanges(SaveChangesOptions.Batch);
-                if (response.BatchStatusCode != 202)
+                if (response.BatchStatusCode != (int) HttpStatusCode.Accepted)
                 {
                     success = false;
                 }
