@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Data.Services.Common;
 using System.Data.Services.Client;
 using System.Linq;
+using System.Net;
 
 namespace Microsoft.WindowsAzure.StorageClient
 {
@@ -83,13 +84,13 @@ namespace Microsoft.WindowsAzure.StorageClient
         /// <returns>true when the table was created, false when it was there already</returns>
         public bool CreateTableIfNotExist(string tableName)
         {
-            return SaveUnless(409, context => context.AddObject(TablesSet, new TableServiceTable {TableName = tableName}));
+            return SaveUnless(HttpStatusCode.Conflict, context => context.AddObject(TablesSet, new TableServiceTable {TableName = tableName}));
         }
 
         /// <returns>true when the table was deleted, false when there was none</returns>
         public bool DeleteTableIfExist(string tableName)
         {
-            return SaveUnless(404, context =>
+            return SaveUnless(HttpStatusCode.NotFound, context =>
             {
                 var table = new TableServiceTable {TableName = tableName};
                 context.AttachTo(TablesSet, table);
@@ -108,7 +109,7 @@ namespace Microsoft.WindowsAzure.StorageClient
         }
 
         // Saves the change; false when the service answers with the status that means nothing was to be done.
-        private bool SaveUnless(int nothingToDoStatus, Action<TableServiceContext> change)
+        private bool SaveUnless(HttpStatusCode nothingToDoStatus, Action<TableServiceContext> change)
         {
             var context = NewContext();
             change(context);
@@ -118,7 +119,7 @@ namespace Microsoft.WindowsAzure.StorageClient
                 return true;
             }
             catch (DataServiceRequestException e)
-                when ((e.InnerException as DataServiceClientException)?.StatusCode == nothingToDoStatus)
+                when ((e.InnerException as DataServiceClientException)?.StatusCode == (int) nothingToDoStatus)
             {
                 return false;
             }
