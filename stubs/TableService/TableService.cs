@@ -61,11 +61,11 @@ namespace StandIns
 
         private class Reply
         {
-            public int Status;
+            public HttpStatusCode Status;
             public string Body = "";
             public readonly NameValueCollection Headers = new NameValueCollection();
 
-            public Reply(int status)
+            public Reply(HttpStatusCode status)
             {
                 Status = status;
             }
@@ -97,11 +97,11 @@ namespace StandIns
                 }
                 catch (Exception e)
                 {
-                    reply = new Reply(400) {Body = e.Message};
+                    reply = new Reply(HttpStatusCode.BadRequest) {Body = e.Message};
                 }
 
                 var response = context.Response;
-                response.StatusCode = reply.Status;
+                response.StatusCode = (int) reply.Status;
                 foreach (string name in reply.Headers) response.AddHeader(name, reply.Headers[name]);
                 var bytes = Encoding.UTF8.GetBytes(reply.Body);
                 response.OutputStream.Write(bytes, 0, bytes.Length);
@@ -120,7 +120,7 @@ namespace StandIns
             if (set == TablesSet) return HandleTables(method, baseUri, keys, body);
 
             SortedDictionary<string, Row> table;
-            if (!_tables.TryGetValue(set, out table)) return new Reply(404);
+            if (!_tables.TryGetValue(set, out table)) return new Reply(HttpStatusCode.NotFound);
 
             if (keys.Length == 0)
             {
@@ -129,8 +129,8 @@ namespace StandIns
                     var properties = Properties(body);
                     var key = KeyOf((string) properties.Element(D + "PartitionKey"),
                         (string) properties.Element(D + "RowKey"));
-                    if (table.ContainsKey(key)) return new Reply(409);
-                    return EntryReply(201, baseUri, set, Store(table, key, properties));
+                    if (table.ContainsKey(key)) return new Reply(HttpStatusCode.Conflict);
+                    return EntryReply(HttpStatusCode.Created, baseUri, set, Store(table, key, properties));
                 }
                 return Query(baseUri, set, table.Values, url.Query);
             }
@@ -138,16 +138,16 @@ namespace StandIns
             var rowKey = KeyOf(keys[0], keys[1]);
             Row row;
             table.TryGetValue(rowKey, out row);
-            if (row == null && (method == "GET" || method == "DELETE" || ifMatch != null)) return new Reply(404);
-            if (row != null && ifMatch != null && ifMatch != "*" && ifMatch != row.ETag) return new Reply(412);
+            if (row == null && (method == "GET" || method == "DELETE" || ifMatch != null)) return new Reply(HttpStatusCode.NotFound);
+            if (row != null && ifMatch != null && ifMatch != "*" && ifMatch != row.ETag) return new Reply(HttpStatusCode.PreconditionFailed);
 
             switch (method)
             {
                 case "GET":
-                    return EntryReply(200, baseUri, set, row);
+                    return EntryReply(HttpStatusCode.OK, baseUri, set, row);
                 case "DELETE":
                     table.Remove(rowKey);
-                    return new Reply(204);
+                    return new Reply(HttpStatusCode.NoContent);
                 case "MERGE":
                 case "PUT":
                     var properties = Properties(body);
@@ -158,11 +158,11 @@ namespace StandIns
                         merged.Add(properties.Elements());
                         properties = merged;
                     }
-                    var reply = new Reply(204);
+                    var reply = new Reply(HttpStatusCode.NoContent);
                     reply.Headers["ETag"] = Store(table, rowKey, properties).ETag;
                     return reply;
                 default:
-                    return new Reply(405);
+                    return new Reply(HttpStatusCode.MethodNotAllowed);
             }
         }
 
@@ -172,15 +172,15 @@ namespace StandIns
             {
                 case "POST":
                     var name = Properties(body).Element(D + "TableName").Value;
-                    if (_tables.ContainsKey(name)) return new Reply(409);
+                    if (_tables.ContainsKey(name)) return new Reply(HttpStatusCode.Conflict);
                     _tables[name] = new SortedDictionary<string, Row>(StringComparer.Ordinal);
-                    return EntryReply(201, baseUri, TablesSet, TableRow(name));
+                    return EntryReply(HttpStatusCode.Created, baseUri, TablesSet, TableRow(name));
                 case "DELETE":
-                    return new Reply(keys.Length == 1 && _tables.Remove(keys[0]) ? 204 : 404);
+                    return new Reply(keys.Length == 1 && _tables.Remove(keys[0]) ? HttpStatusCode.NoContent : HttpStatusCode.NotFound);
                 case "GET":
                     return Feed(baseUri, TablesSet, _tables.Keys.Select(TableRow));
                 default:
-                    return new Reply(405);
+                    return new Reply(HttpStatusCode.MethodNotAllowed);
             }
         }
 
@@ -194,7 +194,7 @@ namespace StandIns
             {
                 const string comparison = @"(\w+) eq " + Quoted;
                 if (Regex.Replace(filter, comparison + @"|\band\b|[() ]", "") != "")
-                    return new Reply(501) {Body = "Only eq comparisons joined by and are supported: " + filter};
+                    return new Reply(HttpStatusCode.NotImplemented) {Body = "Only eq comparisons joined by and are supported: " + filter};
                 foreach (Match match in Regex.Matches(filter, comparison))
                 {
                     var name = D + match.Groups[1].Value;
@@ -227,12 +227,12 @@ namespace StandIns
                 reply.Headers["Content-ID"] = headers["Content-ID"];
 
                 parts.Append("--changesetresponse\r\nContent-Type: application/http\r\nContent-Transfer-Encoding: binary\r\n\r\n")
-                    .AppendFormat("HTTP/1.1 {0} {1}\r\n", reply.Status, (HttpStatusCode) reply.Status);
+                    .AppendFormat("HTTP/1.1 {0:D} {0}\r\n", reply.Status);
                 foreach (string name in reply.Headers) parts.AppendFormat("{0}: {1}\r\n", name, reply.Headers[name]);
                 parts.Append("\r\n").Append(reply.Body).Append("\r\n");
             }
 
-            var batch = new Reply(202)
+            var batch = new Reply(HttpStatusCode.Accepted)
             {
                 Body = "--batchresponse\r\nContent-Type: multipart/mixed; boundary=changesetresponse\r\n\r\n" + parts +
                        "--changesetresponse--\r\n--batchresponse--\r\n"
@@ -294,7 +294,7 @@ namespace StandIns
             return entry;
         }
 
-        private static Reply EntryReply(int status, Uri baseUri, string set, Row row)
+        private static Reply EntryReply(HttpStatusCode status, Uri baseUri, string set, Row row)
         {
             var reply = XmlReply(status, "entry", baseUri, Entry(baseUri, set, row));
             reply.Headers["Location"] = baseUri + Address(set, row.Properties);
@@ -311,10 +311,10 @@ namespace StandIns
                 new XElement(Atom + "link", new XAttribute("rel", "self"), new XAttribute("title", set),
                     new XAttribute("href", set)),
                 rows.Select(row => Entry(baseUri, set, row)));
-            return XmlReply(200, "feed", baseUri, feed);
+            return XmlReply(HttpStatusCode.OK, "feed", baseUri, feed);
         }
 
-        private static Reply XmlReply(int status, string type, Uri baseUri, XElement document)
+        private static Reply XmlReply(HttpStatusCode status, string type, Uri baseUri, XElement document)
         {
             document.Add(new XAttribute(XNamespace.Xml + "base", baseUri),
                 new XAttribute(XNamespace.Xmlns + "d", D), new XAttribute(XNamespace.Xmlns + "m", M));
