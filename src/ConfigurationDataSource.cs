@@ -12,7 +12,7 @@ namespace InstanceController.ConfigurationDAL
     /// </summary>
     public class ConfigurationDataSource
     {
-        private readonly ConfigurationDataServiceContext _projectDataServiceContext;
+        private readonly ConfigurationDataServiceContext _configurationDataServiceContext;
 
         /// <summary>
         /// Constructor to indidcate whether to create a Table.
@@ -25,7 +25,7 @@ namespace InstanceController.ConfigurationDAL
         public ConfigurationDataSource(bool azureTableExistsFlag)
         {
             CloudStorageAccount account = AzureTableInitialization.GetAccount();
-                _projectDataServiceContext =
+                _configurationDataServiceContext =
                     new ConfigurationDataServiceContext(account.TableEndpoint.ToString(), account.Credentials);
 
             if (!azureTableExistsFlag)
@@ -43,7 +43,7 @@ namespace InstanceController.ConfigurationDAL
         public ConfigurationDataSource()
         {
             CloudStorageAccount account = AzureTableInitialization.GetAccount();
-            _projectDataServiceContext =
+            _configurationDataServiceContext =
                 new ConfigurationDataServiceContext(account.TableEndpoint.ToString(), account.Credentials);
 
             CloudTableClient tableAdapter = account.CreateCloudTableClient();
@@ -72,7 +72,7 @@ namespace InstanceController.ConfigurationDAL
         /// </returns>
         public int AddInsertToBatch(object newItems)
         {
-            return ConfigurationBatchOperation.AddBatchInsertEntityItem(newItems, _projectDataServiceContext);
+            return ConfigurationBatchOperation.AddBatchInsertEntityItem(newItems, _configurationDataServiceContext);
         }
 
         /// <summary>
@@ -95,7 +95,7 @@ namespace InstanceController.ConfigurationDAL
         /// </returns>
         public int AddUpdateToBatch(object itemToUpdate)
         {
-            return ConfigurationBatchOperation.AddBatchUpdateEntityItem(itemToUpdate, _projectDataServiceContext);
+            return ConfigurationBatchOperation.AddBatchUpdateEntityItem(itemToUpdate, _configurationDataServiceContext);
         }
 
         /// <summary>
@@ -117,7 +117,7 @@ namespace InstanceController.ConfigurationDAL
         /// </returns>
         public int AddDeleteToBatch(object itemToDelete)
         {
-            return ConfigurationBatchOperation.AddBatchDeleteEntityItem(itemToDelete, _projectDataServiceContext);
+            return ConfigurationBatchOperation.AddBatchDeleteEntityItem(itemToDelete, _configurationDataServiceContext);
         }
 
         /// <summary>
@@ -137,7 +137,7 @@ namespace InstanceController.ConfigurationDAL
         /// <returns>true or false if the batch group commit was successful</returns>
         public bool CommitBatch()
         {
-            return ConfigurationBatchOperation.SaveBatch(_projectDataServiceContext);
+            return ConfigurationBatchOperation.SaveBatch(_configurationDataServiceContext);
         }
 
         #endregion BATCH OPERATIONS SECTION
@@ -153,14 +153,14 @@ namespace InstanceController.ConfigurationDAL
         {
             if (newItem == null) return false;
 
-            _projectDataServiceContext.AddObject(AzureTableInitialization.ConfigurationTableName, newItem);
+            _configurationDataServiceContext.AddObject(AzureTableInitialization.ConfigurationTableName, newItem);
             try
             {
-                _projectDataServiceContext.SaveChanges();
+                _configurationDataServiceContext.SaveChanges();
             }
             finally
             {
-                _projectDataServiceContext.Detach(newItem);
+                _configurationDataServiceContext.Detach(newItem);
             }
             return true;
         }
@@ -171,11 +171,11 @@ namespace InstanceController.ConfigurationDAL
         /// <returns>A List<t> containing all of the transport objects in the Table or null</t></returns>
         public IEnumerable<ConfigurationDataModel> Read()
         {
-            _projectDataServiceContext.MergeOption = MergeOption.NoTracking;
+            _configurationDataServiceContext.MergeOption = MergeOption.NoTracking;
             try
             {
                var query =
-                    (from c in _projectDataServiceContext.ConfigurationTable select c).AsTableServiceQuery();
+                    (from c in _configurationDataServiceContext.ConfigurationTable select c).AsTableServiceQuery();
 
                 return query.Execute();
             }
@@ -194,11 +194,11 @@ namespace InstanceController.ConfigurationDAL
         {
             if (string.IsNullOrEmpty(partitionKey)) return null;
 
-            _projectDataServiceContext.MergeOption = MergeOption.NoTracking;
+            _configurationDataServiceContext.MergeOption = MergeOption.NoTracking;
             try
             {
                 var query =
-                    (from c in _projectDataServiceContext.ConfigurationTable
+                    (from c in _configurationDataServiceContext.ConfigurationTable
                      where c.PartitionKey == partitionKey
                      select c).AsTableServiceQuery();
 
@@ -221,19 +221,19 @@ namespace InstanceController.ConfigurationDAL
             if (string.IsNullOrEmpty(partitionKey) || string.IsNullOrEmpty(rowKey))
                 return null;
 
-            _projectDataServiceContext.MergeOption = MergeOption.NoTracking;
+            _configurationDataServiceContext.MergeOption = MergeOption.NoTracking;
             ConfigurationDataModel dataModel;
             try
             {
                 dataModel =
-                    (from c in _projectDataServiceContext.ConfigurationTable
+                    (from c in _configurationDataServiceContext.ConfigurationTable
                      where c.PartitionKey == partitionKey && c.RowKey == rowKey
                      select c).FirstOrDefault();
             }
             catch (Exception exp)
             {
                 dataModel =
-                    (from c in _projectDataServiceContext.ConfigurationTable where c.PartitionKey == partitionKey select c)
+                    (from c in _configurationDataServiceContext.ConfigurationTable where c.PartitionKey == partitionKey select c)
                         .AsEnumerable().FirstOrDefault(c => c.RowKey == rowKey);
             }
             return dataModel;
@@ -251,15 +251,15 @@ namespace InstanceController.ConfigurationDAL
 
             try
             {
-                _projectDataServiceContext.MergeOption = MergeOption.PreserveChanges;
-                _projectDataServiceContext.AttachTo(AzureTableInitialization.ConfigurationTableName, itemToUpdate);
-                _projectDataServiceContext.UpdateObject(itemToUpdate);
-                _projectDataServiceContext.SaveChanges();
-                _projectDataServiceContext.Detach(itemToUpdate);
+                _configurationDataServiceContext.MergeOption = MergeOption.PreserveChanges;
+                _configurationDataServiceContext.AttachTo(AzureTableInitialization.ConfigurationTableName, itemToUpdate);
+                _configurationDataServiceContext.UpdateObject(itemToUpdate);
+                _configurationDataServiceContext.SaveChanges();
+                _configurationDataServiceContext.Detach(itemToUpdate);
             }
             catch (Exception exp)
             {
-                _projectDataServiceContext.Detach(itemToUpdate);
+                _configurationDataServiceContext.Detach(itemToUpdate);
                 return false;
             }
             return true;
@@ -278,14 +278,14 @@ namespace InstanceController.ConfigurationDAL
 
             try
             {
-                _projectDataServiceContext.AttachTo(AzureTableInitialization.ConfigurationTableName, itemToUpdate, "*");
-                _projectDataServiceContext.UpdateObject(itemToUpdate);
-                _projectDataServiceContext.SaveChanges();
-                _projectDataServiceContext.Detach(itemToUpdate);
+                _configurationDataServiceContext.AttachTo(AzureTableInitialization.ConfigurationTableName, itemToUpdate, "*");
+                _configurationDataServiceContext.UpdateObject(itemToUpdate);
+                _configurationDataServiceContext.SaveChanges();
+                _configurationDataServiceContext.Detach(itemToUpdate);
             }
             catch (Exception exp)
             {
-                _projectDataServiceContext.Detach(itemToUpdate);
+                _configurationDataServiceContext.Detach(itemToUpdate);
                 return false;
             }
             return true;
@@ -302,15 +302,15 @@ namespace InstanceController.ConfigurationDAL
 
             try
             {
-                _projectDataServiceContext.MergeOption = MergeOption.PreserveChanges;
-                _projectDataServiceContext.AttachTo(AzureTableInitialization.ConfigurationTableName, itemToDelete, "*");
-                _projectDataServiceContext.DeleteObject(itemToDelete);
-                _projectDataServiceContext.SaveChanges();
-                _projectDataServiceContext.Detach(itemToDelete);
+                _configurationDataServiceContext.MergeOption = MergeOption.PreserveChanges;
+                _configurationDataServiceContext.AttachTo(AzureTableInitialization.ConfigurationTableName, itemToDelete, "*");
+                _configurationDataServiceContext.DeleteObject(itemToDelete);
+                _configurationDataServiceContext.SaveChanges();
+                _configurationDataServiceContext.Detach(itemToDelete);
             }
             catch (Exception exp)
             {
-                _projectDataServiceContext.Detach(itemToDelete);
+                _configurationDataServiceContext.Detach(itemToDelete);
                 return false;
             }
             return true;
@@ -327,16 +327,16 @@ namespace InstanceController.ConfigurationDAL
         {
             if (itemToDelete == null) return false;
 
-            _projectDataServiceContext.AttachTo(AzureTableInitialization.ConfigurationTableName, itemToDelete, "*");
+            _configurationDataServiceContext.AttachTo(AzureTableInitialization.ConfigurationTableName, itemToDelete, "*");
             try
             {
-                _projectDataServiceContext.DeleteObject(itemToDelete);
-                _projectDataServiceContext.SaveChanges();
-                _projectDataServiceContext.Detach(itemToDelete);
+                _configurationDataServiceContext.DeleteObject(itemToDelete);
+                _configurationDataServiceContext.SaveChanges();
+                _configurationDataServiceContext.Detach(itemToDelete);
             }
             catch (Exception exp)
             {
-                _projectDataServiceContext.Detach(itemToDelete);
+                _configurationDataServiceContext.Detach(itemToDelete);
                 return false;
             }
             return true;
